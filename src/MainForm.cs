@@ -144,7 +144,10 @@ namespace PelmeTix.DEX.WWPLoader
 
         private void MainForm_Shown(object sender, EventArgs e)
         {
-            ThreadPool.QueueUserWorkItem(LoaderMain);
+            if (!IsDisposed)
+            {
+                ThreadPool.QueueUserWorkItem(LoaderMain);
+            }
         } // private void MainForm_Shown(object sender, EventArgs e)
 
         private delegate void progress_delegate(string text);
