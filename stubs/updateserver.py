@@ -35,8 +35,8 @@ class Handler(BaseHTTPRequestHandler):
                                   "CreationTime": utc(min(st.st_mtime, st.st_ctime)),
                                   "LastWriteTime": utc(st.st_mtime)})
             self.answer(200, "application/json", json.dumps({"Files": files}).encode())
-        elif action == "getfile" and os.path.isfile(os.path.join(FOLDER, query.get("fileName", [""])[0])):
-            with open(os.path.join(FOLDER, query["fileName"][0]), "rb") as f:
+        elif action == "getfile" and os.path.isfile(path := os.path.join(FOLDER, query.get("fileName", [""])[0])):
+            with open(path, "rb") as f:
                 self.answer(200, "application/octet-stream", f.read())
         else:
             self.answer(404, "text/plain", b"not found")
