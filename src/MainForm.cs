@@ -219,7 +219,7 @@ namespace PelmeTix.DEX.WWPLoader
             base.Dispose(disposing);
         }
 
-        private System.ComponentModel.IContainer components;
+        private System.ComponentModel.IContainer components = null;
         private PictureBox pictureBox1;
         private Label progressLabel;
 

@@ -26,7 +26,6 @@ namespace PelmeTix.DEX.WWPLoader
 
         static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            Exception ex = e.ExceptionObject as Exception;
         } // static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
 
         static void Application_ThreadException(object sender, System.Threading.ThreadExceptionEventArgs e)
